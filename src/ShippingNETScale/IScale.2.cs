@@ -1,0 +1,13 @@
+namespace ShippingNETScale
+{
+    public interface IScale
+    {
+        int Timeout
+        {
+            get;
+            set;
+        }
+
+        decimal? Scale();
+    }
+}

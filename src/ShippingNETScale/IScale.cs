@@ -1,0 +1,11 @@
+namespace ShippingNETScale
+{
+    public interface IScale
+    {
+        /// <summary>
+        /// Read weight of item from scale
+        /// </summary>
+        /// <returns>Weight of item, in KG</returns>
+        decimal? Scale();
+    }
+}
