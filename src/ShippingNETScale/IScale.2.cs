@@ -1,13 +1,11 @@
 namespace ShippingNETScale
 {
-    public interface IScale
+    public partial interface IScale
     {
         int Timeout
         {
             get;
             set;
         }
-
-        decimal? Scale();
     }
 }

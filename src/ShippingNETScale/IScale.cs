@@ -1,6 +1,6 @@
 namespace ShippingNETScale
 {
-    public interface IScale
+    public partial interface IScale
     {
         /// <summary>
         /// Read weight of item from scale
