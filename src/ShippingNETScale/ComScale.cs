@@ -100,7 +100,7 @@ namespace ShippingNETScale
                 var weightString = line.Substring(38, 8);
 
                 var _unit = line.Substring(46, 2).ToLower().Trim();
-                var weightInt = int.Parse(weightString);
+                var weightInt = decimal.Parse(weightString, new CultureInfo("en-US"));
                 switch (_unit)
                 {
                     case "kg": weight = weightInt;
@@ -375,7 +375,7 @@ namespace ShippingNETScale
 //ST,GS,+ ST,GS,+ 
             if (readTo != null && readTo.Length > 2)
             {
-                weight = decimal.Parse(readTo.Substring(2).Replace('.', ','));
+                weight = decimal.Parse(readTo.Substring(2), new CultureInfo("en-US"));
             }
             return weight;
         }

@@ -19,7 +19,7 @@ namespace ShippingNETScale
                 var messageBytes = new Byte[] { 0x53, 0x49, 0x0D, 0x0A };
                 stream.Write(messageBytes, 0, messageBytes.Length);
 
-                var response = new BinaryReader(stream).ReadString(); ;
+                var response = new StreamReader(stream).ReadLine();
 
                 if (!string.IsNullOrEmpty(response))
                 {

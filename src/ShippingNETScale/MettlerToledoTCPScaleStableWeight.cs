@@ -53,7 +53,7 @@ namespace ShippingNETScale
 
                         pos = response.IndexOf(unit);
 
-                        response = response.Substring(0, pos - unit.Length).Trim();
+                        response = response.Substring(0, pos + unit.Length).Trim();
                         response = Regex.Replace(response, @"[^\d,.]", "");
 
                         Decimal tmpWeigth;

@@ -30,7 +30,6 @@ namespace ShippingNETScale
                 messageData = messageData.Replace("\r", "");
                 messageData = messageData.Replace("\0", "");
 
-                messageData = messageData.Replace(".", ",");
                 int startWeight = messageData.IndexOf("+") + 1;
 
                 // It usually means that the scales is in negative weight
@@ -42,7 +41,7 @@ namespace ShippingNETScale
                 messageData = messageData.Substring(startWeight, 10).Trim();
                 decimal weight = 0;
 
-                if (decimal.TryParse(messageData, out weight))
+                if (decimal.TryParse(messageData, System.Globalization.NumberStyles.Number, new System.Globalization.CultureInfo("en-US"), out weight))
                 {
                     return weight;
                 }

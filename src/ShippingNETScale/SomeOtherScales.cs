@@ -34,7 +34,6 @@ namespace ShippingNETScale
                 responseData = responseData.Replace("\n", "");
                 responseData = responseData.Replace("\r", "");
                 responseData = responseData.Replace("\0", "");
-                responseData = responseData.Replace(".", ",");
                 responseData = responseData.Replace("\x002", "");
                 var kgOffSet = responseData.IndexOf("kg");
                 if (kgOffSet > 0)
@@ -55,7 +54,7 @@ namespace ShippingNETScale
                     }
                 }
                 decimal result =0;
-                decimal.TryParse(responseData, out result);
+                decimal.TryParse(responseData, System.Globalization.NumberStyles.Number, new System.Globalization.CultureInfo("en-US"), out result);
                 return result;
             }
             return null;

@@ -1,0 +1,109 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+namespace ShippingNETScale.Tests
+{
+    public class ScaleModelTests
+    {
+        private const int TcpPortBase = 9300;
+
+        private static decimal? ScaleOverTcp(int model, int port)
+        {
+            return new ShippingNETScale().Scale(model, "TCPIP", "127.0.0.1", port, 0, 0, 0, "N", 1, "N", true, 2000);
+        }
+
+        private static decimal? ScaleOverCom(int model, int comPort, int comBaud = 9600, int comBits = 8)
+        {
+            return new ShippingNETScale().Scale(model, "COM", "", 0, comPort, comBaud, comBits, "N", 1, "N", true, 2000);
+        }
+
+        [Theory]
+        [InlineData(1, false)]
+        [InlineData(2, false)]
+        [InlineData(3, false)]
+        [InlineData(4, false)]
+        [InlineData(5, false)]
+        [InlineData(6, false)]
+        [InlineData(7, false)]
+        [InlineData(8, true)]
+        [InlineData(9, true)]
+        [InlineData(10, false)]
+        [InlineData(11, false)]
+        [InlineData(12, false)]
+        [InlineData(13, true)]
+        [InlineData(14, true)]
+        [InlineData(15, true)]
+        [InlineData(16, false)]
+        [InlineData(17, false)]
+        [InlineData(18, true)]
+        [InlineData(19, false)]
+        [InlineData(20, false)]
+        public void EachModelReadsTheWeightOfItsScale(int model, bool overTcp)
+        {
+            var link = overTcp ? "--tcp " + (TcpPortBase + model) : "--com " + model;
+            using (new ScaleStandIn("--model " + model + " --weight 2.75 " + link))
+            {
+                var weight = overTcp ? ScaleOverTcp(model, TcpPortBase + model) : ScaleOverCom(model, model);
+
+                Assert.Equal(2.75m, weight);
+            }
+        }
+
+        [Fact]
+        public void TestScaleOverComReturnsTheClock()
+        {
+            using (new ScaleStandIn("--model -1 --weight 0 --com 21"))
+            {
+                var before = DateTime.Now;
+                var weight = ScaleOverCom(-1, 21);
+                var after = DateTime.Now;
+
+                Assert.Contains(weight, new decimal?[] { before.Hour + before.Minute / 100m, after.Hour + after.Minute / 100m });
+            }
+        }
+
+        [Fact]
+        public void SartoriusDebugReadReturnsTheRawAnswer()
+        {
+            using (new ScaleStandIn("--model 8 --weight 2.75 --tcp 9330"))
+            using (var client = new TcpClient("127.0.0.1", 9330))
+            {
+                var answer = new SartoriusMidrics1(IPAddress.Loopback, 9330, 2000).ReadFromStream_Debug(client.GetStream());
+
+                Assert.Matches(@"^\+ +2\.75 kg\r\n\0+$", answer);
+            }
+        }
+
+        [Fact]
+        public void AnswerInGramsComesBackInKg()
+        {
+            using (new ScaleStandIn("--model 5 --weight 2750 --unit g --com 22"))
+            {
+                Assert.Equal(2.75m, ScaleOverCom(5, 22));
+            }
+        }
+
+        [Fact]
+        public void ZeroBaudAndBitsFallBackAndTheScaleStillReads()
+        {
+            using (new ScaleStandIn("--model 3 --weight 2.75 --com 23"))
+            {
+                Assert.Equal(2.75m, ScaleOverCom(3, 23, 0, 0));
+            }
+        }
+
+        [Fact]
+        public void ComPortThatDoesNotExistGivesNull()
+        {
+            Assert.Null(ScaleOverCom(3, 99));
+        }
+
+        [Fact]
+        public void TcpScaleThatNobodyListensOnThrows()
+        {
+            Assert.ThrowsAny<SocketException>(() => ScaleOverTcp(14, 9399));
+        }
+    }
+}
