@@ -4,10 +4,12 @@
 It answers the request that the library's class for --model sends with the frame that class parses,
 carrying --weight and --unit (frames without a unit field carry the weight alone), on a TCP port of
 127.0.0.1 or on a pseudo-terminal linked as COMn in the current directory, the name the library opens
-for comPort n under Mono. Model 19 sends its frame every 200 ms without a request; model -1, the test
+for comPort n under Mono. With --cuts it sends the answer in pieces, cut at those positions, with a
+pause between them, as a line may deliver it; with --hang-up as well (TCP) it sends only the first piece
+and closes the connection. Model 19 sends its frame every 200 ms without a request; model -1, the test
 scale, only needs a port that opens. It prints "ready" once it listens and serves until it is ended.
 
-  python3 stubs/scale.py --model ID --weight W [--unit kg|g|t|lb] (--tcp PORT | --com N)
+  python3 stubs/scale.py --model ID --weight W [--unit kg|g|t|lb] [--cuts N,N... [--hang-up]] (--tcp PORT | --com N)
 """
 import argparse
 import os
@@ -16,6 +18,7 @@ import socket
 import socketserver
 import sys
 import termios
+import time
 import tty
 
 # model: the request its class sends (None: it sends nothing)
@@ -47,7 +50,7 @@ def frame(model, weight, unit):
     if model == 13:
         return weight + " " + unit + "\r\n"
     if model == 17:
-        return weight.rjust(7) + "<01;" + unit + ">"
+        return "<" + weight.rjust(7) + ";      0;" + weight.rjust(7) + "><01;" + unit + ">"
     if model == 19:
         return "1,ST," + weight.rjust(10) + "," + unit + "\r\n"
     if model == 20:
@@ -56,8 +59,16 @@ def frame(model, weight, unit):
     return None
 
 
+def deliver(pieces, write):
+    """Writes the pieces of an answer one by one, with a pause between them so that each arrives alone."""
+    for index, piece in enumerate(pieces):
+        if index:
+            time.sleep(0.1)
+        write(piece.encode("latin-1"))
+
+
 def serve(model, answer, receive, send):
-    """Answers each request that arrives through receive() with send(answer), until the peer goes."""
+    """Answers each request that arrives through receive() with send(answer), a list of its pieces, until the peer goes."""
     request = REQUESTS[model]
     if request is None:
         while answer is not None:
@@ -79,9 +90,14 @@ def serve(model, answer, receive, send):
         pending = pending[-len(request):]
 
 
-def serve_tcp(port, model, answer):
+def serve_tcp(port, model, answer, hang_up):
     class Handler(socketserver.BaseRequestHandler):
         def handle(self):
+            if hang_up:
+                self.request.recv(1024)
+                deliver(answer[:1], self.request.sendall)
+                return
+
             def receive(timeout):
                 self.request.settimeout(timeout)
                 try:
@@ -90,7 +106,7 @@ def serve_tcp(port, model, answer):
                     return ""
                 return data.decode("latin-1") if data else None
 
-            serve(model, answer, receive, lambda text: self.request.sendall(text.encode("latin-1")))
+            serve(model, answer, receive, lambda pieces: deliver(pieces, self.request.sendall))
 
     socketserver.ThreadingTCPServer.allow_reuse_address = True
     socketserver.ThreadingTCPServer.daemon_threads = True
@@ -112,10 +128,10 @@ def serve_com(number, model, answer):
             return ""
         return os.read(master, 1024).decode("latin-1")
 
-    def send(text):
+    def send(pieces):
         # what the port has not read of an earlier answer is gone, as on a line that was not listened to
         termios.tcflush(device, termios.TCIFLUSH)
-        os.write(master, text.encode("latin-1"))
+        deliver(pieces, lambda data: os.write(master, data))
 
     print("ready", flush=True)
     serve(model, answer, receive, send)
@@ -126,13 +142,18 @@ def main():
     parser.add_argument("--model", type=int, required=True, choices=sorted(REQUESTS))
     parser.add_argument("--weight", required=True)
     parser.add_argument("--unit", default="kg", choices=["kg", "g", "t", "lb"])
+    parser.add_argument("--cuts", type=lambda text: [int(cut) for cut in text.split(",")], default=[])
+    parser.add_argument("--hang-up", action="store_true")
     link = parser.add_mutually_exclusive_group(required=True)
     link.add_argument("--tcp", type=int, metavar="PORT")
     link.add_argument("--com", type=int, metavar="N")
     args = parser.parse_args()
     answer = frame(args.model, args.weight, args.unit)
+    if answer is not None:
+        bounds = [0] + args.cuts + [len(answer)]
+        answer = [answer[start:end] for start, end in zip(bounds, bounds[1:])]
     if args.tcp is not None:
-        serve_tcp(args.tcp, args.model, answer)
+        serve_tcp(args.tcp, args.model, answer, args.hang_up)
     else:
         serve_com(args.com, args.model, answer)
 

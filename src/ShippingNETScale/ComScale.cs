@@ -109,7 +109,7 @@ namespace ShippingNETScale
                         break;
                     case "t": weight = weightInt * 1000m;
                         break;
-                    case "lb": weight = weightInt * 2m;
+                    case "lb": weight = weightInt * 0.45359237m;
                         break;
                 }
             }
@@ -166,7 +166,7 @@ namespace ShippingNETScale
                                 weight = weightInt * 1000m;
                                 break;
                             case "lb":
-                                weight = weightInt * 2m;
+                                weight = weightInt * 0.45359237m;
                                 break;
                         }
                         if (weight > 0 && weight != null)
@@ -251,7 +251,7 @@ namespace ShippingNETScale
                             weight = weightInt*1000m;
                             break;
                         case "lb":
-                            weight = weightInt*2m;
+                            weight = weightInt*0.45359237m;
                             break;
                     }
                 }
@@ -305,7 +305,7 @@ namespace ShippingNETScale
             var read = sp.ReadTo(">");
             if (!string.IsNullOrEmpty(read) && read.Length >= 10)
             {
-                var weightString = read.Substring(0, read.IndexOf("<")).Trim();
+                var weightString = read.Substring(1, read.IndexOf(";") - 1).Trim();
                 weight = decimal.Parse(weightString, new CultureInfo("en-US"));
             }
             return weight;
@@ -414,8 +414,8 @@ namespace ShippingNETScale
                 int endIndex = 0;
                 while (endIndex <= 0)
                 {
-                    sp.Read(buffer, 0, 1024);
-                    reedBuf += Encoding.ASCII.GetString(buffer).Replace("\0", "").Replace("?","").Replace("S","");
+                    var count = sp.Read(buffer, 0, 1024);
+                    reedBuf += Encoding.ASCII.GetString(buffer, 0, count).Replace("\0", "").Replace("?","").Replace("S","");
                     //parse only if point exist and at least 2 decimal extists
                     if (reedBuf.Contains(".") && reedBuf.Length >= reedBuf.IndexOf(".") + 3)
                     {
@@ -499,7 +499,7 @@ namespace ShippingNETScale
                                 weight *= 1000m;
                                 break;
                             case "lb":
-                                weight *= 2m;
+                                weight *= 0.45359237m;
                                 break;
                         }
                     }
@@ -567,7 +567,7 @@ namespace ShippingNETScale
                         weight = weightInt * 1000m;
                         break;
                     case "lb":
-                        weight = weightInt * 2m;
+                        weight = weightInt * 0.45359237m;
                         break;
                 }
             }
@@ -618,7 +618,7 @@ namespace ShippingNETScale
                         weight = weightInt * 1000m;
                         break;
                     case "lb":
-                        weight = weightInt * 2m;
+                        weight = weightInt * 0.45359237m;
                         break;
                 }
             }
@@ -672,7 +672,7 @@ namespace ShippingNETScale
                         weight = weightInt*1000m;
                         break;
                     case "lb":
-                        weight = weightInt *2m;
+                        weight = weightInt *0.45359237m;
                         break;
                 }
             }
@@ -733,7 +733,7 @@ namespace ShippingNETScale
                         weight = weightInt * 1000m;
                         break;
                     case "lb":
-                        weight = weightInt * 2m;
+                        weight = weightInt * 0.45359237m;
                         break;
                 }
             }
@@ -810,7 +810,7 @@ namespace ShippingNETScale
                 offSet = rs.IndexOf(rs.Contains("?") ? "?" : " ", StringComparison.Ordinal);
                 var _unit = rs.Substring(0, offSet);
 
-                var weightInt = decimal.Parse(weightString);
+                var weightInt = decimal.Parse(weightString, new CultureInfo("en-US"));
                 switch (_unit)
                 {
                     case "kg":
@@ -823,7 +823,7 @@ namespace ShippingNETScale
                         weight = weightInt * 1000m;
                         break;
                     case "lb":
-                        weight = weightInt * 2m;
+                        weight = weightInt * 0.45359237m;
                         break;
                     default:
                         weight = weightInt;

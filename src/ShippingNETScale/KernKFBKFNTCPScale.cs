@@ -34,8 +34,12 @@ namespace ShippingNETScale
 
                 while (indexOfUnitInString <= 0)
                 {
-                    stream.Read(receiveBytes, 0, 1024);
-                    response = response + Encoding.ASCII.GetString(receiveBytes).Replace("\0", "").Replace("\r", "").Replace("\n", "");
+                    var count = stream.Read(receiveBytes, 0, 1024);
+                    if (count == 0)
+                    {
+                        throw new EndOfStreamException();
+                    }
+                    response = response + Encoding.ASCII.GetString(receiveBytes, 0, count).Replace("\0", "").Replace("\r", "").Replace("\n", "");
 
                     var unit = response.Contains("kg") ? "kg" :
                               response.Contains("lb") ? "lb" :
@@ -67,7 +71,7 @@ namespace ShippingNETScale
                             kg = parsedResponse * 1000;
                             break;
                         case "lb":
-                            kg = parsedResponse * 2;
+                            kg = parsedResponse * 0.45359237m;
                             break;
                     }
                 }

@@ -51,7 +51,7 @@ namespace ShippingNETScale
                                     tmpWeigth = tmpWeigth * 1000;
                                     break;
                                 case "lb":
-                                    tmpWeigth = tmpWeigth * 2;
+                                    tmpWeigth = tmpWeigth * 0.45359237m;
                                     break;
                             }
                         }

@@ -34,8 +34,12 @@ namespace ShippingNETScale
 
                     while (pos <= 0)
                     {
-                        stream.Read(messageBytes, 0, 1024);
-                        response = response + Encoding.ASCII.GetString(messageBytes).Replace("\0", "");
+                        var count = stream.Read(messageBytes, 0, 1024);
+                        if (count == 0)
+                        {
+                            throw new EndOfStreamException();
+                        }
+                        response = response + Encoding.ASCII.GetString(messageBytes, 0, count).Replace("\0", "");
 
                         unit = response.Contains("kg") ? "kg" :
                                response.Contains("lb") ? "lb" :
@@ -71,7 +75,7 @@ namespace ShippingNETScale
                                         weight = weight * 1000;
                                         break;
                                     case "lb":
-                                        weight = weight * 2;
+                                        weight = weight * 0.45359237m;
                                         break;
                                 }
                             }

@@ -80,7 +80,7 @@ namespace ShippingNETScale
                 var _unit = responseData.Contains("kg") ? "kg" : responseData.Contains("lb") ? "lb" : responseData.Contains("g") ? "g" : responseData.Contains("t") ? "t" : string.Empty;
                 responseData = Regex.Replace(responseData, @"[^\d,.]", "");
                 decimal weight;
-                decimal.TryParse(responseData, out weight);
+                decimal.TryParse(responseData, System.Globalization.NumberStyles.Number, new System.Globalization.CultureInfo("en-US"), out weight);
                 if (weight > 0)
                 {
                     switch (_unit)
@@ -92,7 +92,7 @@ namespace ShippingNETScale
                             weight *= 1000m;
                             break;
                         case "lb":
-                            weight *= 2m;
+                            weight *= 0.45359237m;
                             break;
                     }
                 }

@@ -43,7 +43,7 @@ namespace ShippingNETScale.ComScales
                         weight = weightInt * 1000m;
                         break;
                     case "lb":
-                        weight = weightInt * 2m;
+                        weight = weightInt * 0.45359237m;
                         break;
                 }
             }

@@ -1,6 +1,10 @@
 using System;
+using System.Globalization;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ShippingNETScale.Tests
@@ -17,6 +21,15 @@ namespace ShippingNETScale.Tests
         private static decimal? ScaleOverCom(int model, int comPort, int comBaud = 9600, int comBits = 8)
         {
             return new ShippingNETScale().Scale(model, "COM", "", 0, comPort, comBaud, comBits, "N", 1, "N", true, 2000);
+        }
+
+        private static decimal? ScaleAgainstStandIn(int model, bool overTcp, string standInArguments)
+        {
+            var link = overTcp ? "--tcp " + (TcpPortBase + model) : "--com " + model;
+            using (new ScaleStandIn("--model " + model + " " + standInArguments + " " + link))
+            {
+                return overTcp ? ScaleOverTcp(model, TcpPortBase + model) : ScaleOverCom(model, model);
+            }
         }
 
         [Theory]
@@ -42,12 +55,66 @@ namespace ShippingNETScale.Tests
         [InlineData(20, false)]
         public void EachModelReadsTheWeightOfItsScale(int model, bool overTcp)
         {
-            var link = overTcp ? "--tcp " + (TcpPortBase + model) : "--com " + model;
-            using (new ScaleStandIn("--model " + model + " --weight 2.75 " + link))
-            {
-                var weight = overTcp ? ScaleOverTcp(model, TcpPortBase + model) : ScaleOverCom(model, model);
+            Assert.Equal(2.75m, ScaleAgainstStandIn(model, overTcp, "--weight 2.75"));
+        }
 
-                Assert.Equal(2.75m, weight);
+        [Theory]
+        [InlineData(1, false)]
+        [InlineData(3, false)]
+        [InlineData(5, false)]
+        [InlineData(6, false)]
+        [InlineData(7, false)]
+        [InlineData(10, false)]
+        [InlineData(11, false)]
+        [InlineData(12, false)]
+        [InlineData(13, true)]
+        [InlineData(14, true)]
+        [InlineData(15, true)]
+        [InlineData(18, true)]
+        [InlineData(19, false)]
+        [InlineData(20, false)]
+        public void AnswerInPoundsComesBackInKg(int model, bool overTcp)
+        {
+            Assert.Equal(4.5359237m, ScaleAgainstStandIn(model, overTcp, "--weight 10 --unit lb"));
+        }
+
+        [Theory]
+        [InlineData(15, true, "10,11")]
+        [InlineData(16, false, "10,11")]
+        [InlineData(18, true, "5,8")]
+        public void AnswerInPiecesReadsTheWeight(int model, bool overTcp, string cuts)
+        {
+            Assert.Equal(2.75m, ScaleAgainstStandIn(model, overTcp, "--weight 2.75 --cuts " + cuts));
+        }
+
+        [Theory]
+        [InlineData(15)]
+        [InlineData(18)]
+        public void ScaleThatHangsUpBeforeTheUnitGivesAnError(int model)
+        {
+            using (new ScaleStandIn("--model " + model + " --weight 2.75 --cuts 5 --hang-up --tcp " + (TcpPortBase + model)))
+            {
+                var call = Task.Run(() => ScaleOverTcp(model, TcpPortBase + model));
+
+                Assert.True(Task.WaitAny(new Task[] { call }, 10000) == 0, "The read did not end");
+                Assert.IsAssignableFrom<IOException>(call.Exception.InnerException);
+            }
+        }
+
+        [Theory]
+        [InlineData(12, false)]
+        [InlineData(13, true)]
+        public void MachineWithCommaDecimalsReadsTheScalesPoint(int model, bool overTcp)
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(2.75m, ScaleAgainstStandIn(model, overTcp, "--weight 2.75"));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 
