@@ -146,10 +146,7 @@ namespace ShippingNETScale.Tests
         [Fact]
         public void AnswerInGramsComesBackInKg()
         {
-            using (new ScaleStandIn("--model 5 --weight 2750 --unit g --com 22"))
-            {
-                Assert.Equal(2.75m, ScaleOverCom(5, 22));
-            }
+            Assert.Equal(2.75m, ScaleAgainstStandIn(5, false, "--weight 2750 --unit g"));
         }
 
         [Fact]
