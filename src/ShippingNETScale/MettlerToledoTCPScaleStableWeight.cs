@@ -23,10 +23,10 @@ namespace ShippingNETScale
                 {
 
 
-                    var messageBytes = new Byte[1024];
+                    var receivedBytes = new Byte[1024];
 
-                    var receivedBytes = new Byte[] { 0x53, 0x0D, 0x0A, 0x00 };
-                    stream.Write(receivedBytes, 0, receivedBytes.Length);
+                    var messageBytes = new Byte[] { 0x53, 0x0D, 0x0A, 0x00 };
+                    stream.Write(messageBytes, 0, messageBytes.Length);
 
                     string response = "";
                     string unit = "";
@@ -34,12 +34,12 @@ namespace ShippingNETScale
 
                     while (pos <= 0)
                     {
-                        var count = stream.Read(messageBytes, 0, 1024);
+                        var count = stream.Read(receivedBytes, 0, 1024);
                         if (count == 0)
                         {
                             throw new EndOfStreamException();
                         }
-                        response = response + Encoding.ASCII.GetString(messageBytes, 0, count).Replace("\0", "");
+                        response = response + Encoding.ASCII.GetString(receivedBytes, 0, count).Replace("\0", "");
 
                         unit = response.Contains("kg") ? "kg" :
                                response.Contains("lb") ? "lb" :
