@@ -22,7 +22,6 @@ namespace ShippingNETScale
 
         public override decimal? ReadFromStream(Stream stream)
         {
-            ASCIIEncoding encoding = new ASCIIEncoding();
             Byte[] data = new Byte[1] { 7 };
             Byte[] bytes = new Byte[bufferSize];            
             stream.Write(data, 0, data.Length);
