@@ -42,10 +42,10 @@ namespace ShippingNETScale
                 else
                 {
                     responseData = responseData.TrimStart(' ');
-                    var kgOffSet2 = responseData.IndexOf(" ");
-                    if (kgOffSet2 > 0)
+                    var spaceOffSet = responseData.IndexOf(" ");
+                    if (spaceOffSet > 0)
                     {
-                        responseData = responseData.Substring(0, kgOffSet2);
+                        responseData = responseData.Substring(0, spaceOffSet);
                     }
                     else
                     {
